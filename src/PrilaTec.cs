@@ -102,8 +102,15 @@ namespace PrilaTec
                 foreach (var proc in fbtoolProcsses)
                 {
                     // Any fbtool process still running would hold a port, so all of them are ended
-                    // before the first wait. Kill throws if a process has already exited.
-                    proc.Kill();
+                    // before the first wait; one that has already exited or cannot be ended is
+                    // skipped.
+                    try
+                    {
+                        proc.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 _errorMsgDict.Clear();
@@ -336,9 +343,9 @@ namespace PrilaTec
             string timeoutStr = GetValue(parametersIn, "TIMEOUT");
             string usbLocation = GetValue(parametersIn, "UsbLocation");
             int timeout = 10;
-            if (!string.IsNullOrEmpty(timeoutStr))
+            if (!string.IsNullOrEmpty(timeoutStr) && !int.TryParse(timeoutStr, out timeout))
             {
-                timeout = int.Parse(timeoutStr);
+                return "Error: invalid TIMEOUT value.";
             }
 
             string deviceSN = "";
@@ -348,7 +355,10 @@ namespace PrilaTec
             {
                 string flashToolPath = GetValue(parametersIn, "FlashToolPath");
                 string flashArgs = GetValue(parametersIn, "FlashArgs");
-                FlashImage(deviceSN, flashToolPath, flashArgs);
+                if (FlashImage(deviceSN, flashToolPath, flashArgs) != 0)
+                {
+                    errMsg = errMsg + "Error: flashing failed. ";
+                }
             }
 
             return errMsg;
@@ -490,12 +500,12 @@ namespace PrilaTec
         }
 
         /// <summary>
-        /// Returns the script's exit code, or 0 when the serial number or script is missing or the
+        /// Returns the script's exit code, or -1 when the serial number or script is missing or the
         /// run throws.
         /// </summary>
         private int FlashImageWithPy(string deviceSN, string flashScriptsPath, string args="")
         {
-            int ret = 0;
+            int ret = -1;
 
             try
             {

@@ -67,9 +67,12 @@ namespace PrilaTec
                 }
             }
             
-            // If usbLocation is still null or empty here (no mapping for comPort and none passed),
-            // ContainsKey throws ArgumentNullException on null; an empty string only matches an
-            // entry keyed by an empty location.
+            // If usbLocation is still null here (no mapping for comPort and none passed), only the
+            // port is forgotten; an empty string only matches an entry keyed by an empty location.
+            if (usbLocation == null)
+            {
+                return;
+            }
             if (usbInfoDict.ContainsKey(usbLocation))
             {
                 USB_ENUM_INFO enumInfo;
@@ -87,17 +90,19 @@ namespace PrilaTec
             string deviceInstanceID = "";
             // A location that never had a port inserted has no event, and the method returns an
             // empty string at once without waiting.
-            if (dsnReadyDict.ContainsKey(deviceLocation))
+            ManualResetEvent dsnReady;
+            if (dsnReadyDict.TryGetValue(deviceLocation, out dsnReady))
             {
                 // check if stage 2 is ready
-                if (dsnReadyDict[deviceLocation].WaitOne(10000))
+                if (dsnReady.WaitOne(10000))
                 {   // if stage 2 is successfully reached get the result
                     // The stage is checked again after the wait because RestartPort or Restart may
                     // have removed the entry, or a new insertion reset it to STAGE_0, while the
                     // caller was blocked.
-                    if (usbInfoDict.ContainsKey(deviceLocation) && usbInfoDict[deviceLocation].UsbEnumStage == USB_ENUM_STAGE.STAGE_2)
+                    USB_ENUM_INFO enumInfo;
+                    if (usbInfoDict.TryGetValue(deviceLocation, out enumInfo) && enumInfo.UsbEnumStage == USB_ENUM_STAGE.STAGE_2)
                     {
-                        deviceInstanceID = usbInfoDict[deviceLocation].DeviceInstanceID;
+                        deviceInstanceID = enumInfo.DeviceInstanceID;
                     }
                 }
             }
@@ -426,13 +431,13 @@ namespace PrilaTec
                                         0,
                                         Win32Wrapper.DIREG_DEV,
                                         0x20019);   // KEY_READ
-                                    // A registry key that cannot be opened ends the whole
-                                    // enumeration, not just this device, so later ports are never
-                                    // listed.
+                                    // A registry key that cannot be opened skips this device only;
+                                    // the index is advanced before continue as below.
                                     if (hDeviceRegistryKey.ToInt64() == INVALID_HANDLE_VALUE)
                                     {
                                         long error = Marshal.GetLastWin32Error();
-                                        break;
+                                        nIndex++;
+                                        continue;
                                     }
                                     // RegQueryValueEx takes the size in bytes while Capacity
                                     // counts characters; with 1024 the byte count stated is no

@@ -105,6 +105,8 @@ namespace PrilaTecTests
 
             Assert.Equal(3, _prilaTec.FlashImage("ABC123", script, "--image a.bin"));
             Assert.Equal("--fserial ABC123 --image a.bin\n", File.ReadAllText(script + ".args"));
+
+            Assert.Equal(-1, _prilaTec.FlashImage("ABC123", script + ".missing"));
         }
 
         [Fact]
@@ -117,6 +119,12 @@ namespace PrilaTecTests
             Assert.Equal("", _prilaTec.DORVOLIO_Function(parameters, true));
             Assert.Equal("--fserial XYZ789 --image b.bin\n", File.ReadAllText(script + ".args"));
             plugIn.Wait();
+
+            plugIn = PlugInLater("COM5", "XYZ790");
+            Assert.Equal("Error: flashing failed. ", _prilaTec.DORVOLIO_Function(parameters.Replace(script, script + ".missing"), true));
+            plugIn.Wait();
+
+            Assert.Equal("Error: invalid TIMEOUT value.", _prilaTec.DORVOLIO_Function("PRODUCT=Rook|COM=COM5|TIMEOUT=ten"));
         }
 
         [Fact]
