@@ -167,7 +167,8 @@ void *SetupDiGetClassDevs(const GUID *ClassGuid, const char *Enumerator, void *h
         size_t length;
         if (text != NULL && listed(text, ClassGuid, Enumerator))
         {
-            set->nodes[set->count].devInst = dev_inst(device_value(text, "InstanceID", &length), length);
+            const char *instanceId = device_value(text, "InstanceID", &length);
+            set->nodes[set->count].devInst = dev_inst(instanceId, length);
             set->nodes[set->count++].text = text;
         }
         else
