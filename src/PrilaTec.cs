@@ -92,14 +92,14 @@ namespace PrilaTec
                 _usbService = new UsbSerialPortService(_logger);
                 // New devices seen by the USB service are queued as flash tasks in the task
                 // manager, which WaitForSingleDevice then polls.
-                _usbService.NewFlashTaskCallback += new UsbSerialPortService.NewFlashTaskEventHandler(_ftm.AppendNewTask);
+                _usbService.NewFlashTaskCallback += _ftm.AppendNewTask;
             }
 
             if (!_dllInitialized)
             {
                 // Kill all fbtool process (usually leftover process that is still running)
-                Process[] fbtoolProcsses = Process.GetProcessesByName("fbtool");
-                foreach (var proc in fbtoolProcsses)
+                Process[] fbtoolProcesses = Process.GetProcessesByName("fbtool");
+                foreach (var proc in fbtoolProcesses)
                 {
                     // Any fbtool process still running would hold a port, so all of them are ended
                     // before the first wait; one that has already exited or cannot be ended is
@@ -184,9 +184,8 @@ namespace PrilaTec
                         tasks[i] = Task<string>.Factory.StartNew(() => WaitForSingleDevice(product, com, workingDir, timeoutSec, usb));
                     }
 
-                    Task[] waitingTasks = tasks;
                     // Blocks until every port has either returned a serial number or timed out.
-                    Task.WaitAll(waitingTasks);
+                    Task.WaitAll(tasks);
 
                     string[] ListDeviceSN = new string[tasks.Length];
                     for (int i = 0; i < tasks.Length; i++)
@@ -198,7 +197,7 @@ namespace PrilaTec
                     {
                         // Serial numbers keep port order, and a port that failed gives an empty
                         // entry, so "abc++def" means the second port failed.
-                        deviceSN = String.Join("+", ListDeviceSN);
+                        deviceSN = string.Join(DEVICE_SEPARATOR, ListDeviceSN);
                     }
                     else
                     {
@@ -351,7 +350,7 @@ namespace PrilaTec
             string deviceSN = "";
             errMsg = WaitForDevice(out deviceSN, product, comPort, workingDir, timeout, usbLocation);
 
-            if ((flashImage == true) && (!string.IsNullOrEmpty(deviceSN)))
+            if (flashImage && !string.IsNullOrEmpty(deviceSN))
             {
                 string flashToolPath = GetValue(parametersIn, "FlashToolPath");
                 string flashArgs = GetValue(parametersIn, "FlashArgs");
@@ -368,25 +367,25 @@ namespace PrilaTec
         /// Reads "key=value" pairs separated by '|', for example "PRODUCT=Rook|COM=3"; keys match
         /// without case, and the first match wins.
         /// </summary>
-        private string GetValue(string sSrc, string sDirKey)
+        private string GetValue(string parameters, string key)
         {
-            string[] dirArray = sSrc.Split('|');
-            string sDirValue = "";
-            for (int i = 0; i < dirArray.Length; i++)
+            string[] pairs = parameters.Split('|');
+            string value = "";
+            for (int i = 0; i < pairs.Length; i++)
             {
-                string[] sKeyValues = dirArray[i].Split('=');
+                string[] keyValue = pairs[i].Split('=');
 
-                if (sKeyValues[0].Trim().Equals(sDirKey, StringComparison.OrdinalIgnoreCase)
-                    && sKeyValues.Length > 1)
+                if (keyValue[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase)
+                    && keyValue.Length > 1)
                 {
                     // Only the part before a second '=' is kept, so a value cannot itself hold
                     // '='.
-                    sDirValue = sKeyValues[1].Trim();
+                    value = keyValue[1].Trim();
                     break;
                 }
             }
 
-            return sDirValue;
+            return value;
         }
 
         /// <summary>
@@ -475,12 +474,11 @@ namespace PrilaTec
                 string productNumber = _productMagicNumber[productName];
 
                 string shellOutput = "";
-                string fbtoolPath = Path.Combine(workingDir, FBTOOL_EXE);
-                string outPut;
+                string output;
                 string errMessage;
                 // The product lookup cannot throw here because WaitForSingleDevice already checked
                 // the product name.
-                if (ShellExecutor.RunCmd(@"fbtool.exe", @tp.COMPort + " " + tp.DeviceLocation + " " + productNumber, out outPut, out errMessage, out shellOutput, workingDir, 15, true) == 0)
+                if (ShellExecutor.RunCmd(FBTOOL_EXE, tp.COMPort + " " + tp.DeviceLocation + " " + productNumber, out output, out errMessage, out shellOutput, workingDir, 15, true) == 0)
                 {
                     // Wait to give OS enough time to update USB records in registry
                     Thread.Sleep(1000);
