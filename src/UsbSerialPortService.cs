@@ -119,16 +119,16 @@ namespace PrilaTec
             string deviceInstanceID = "";
             if (usbInfoDict.ContainsKey(deviceLocation))
             {
-                List<DeviceProperties> DeviceInfoList = new List<DeviceProperties>();
-                GetUSBDevice(deviceLocation, ref DeviceInfoList);
+                List<DeviceProperties> deviceInfoList = new List<DeviceProperties>();
+                GetUSBDevice(deviceLocation, ref deviceInfoList);
 
                 // Only the first device found at the location is tested; when a location holds
                 // several USB devices the answer depends on SetupAPI enumeration order.
-                if (DeviceInfoList.Count > 0 &&
-                    !DeviceInfoList[0].DeviceClass.ToUpper().Equals("PORTS") &&
-                    DeviceInfoList[0].FriendlyName.ToUpper().IndexOf("VCOM") < 0)
+                if (deviceInfoList.Count > 0 &&
+                    !deviceInfoList[0].DeviceClass.ToUpper().Equals("PORTS") &&
+                    deviceInfoList[0].FriendlyName.ToUpper().IndexOf("VCOM") < 0)
                 {
-                    deviceInstanceID = DeviceInfoList[0].DeviceInstanceID;
+                    deviceInstanceID = deviceInfoList[0].DeviceInstanceID;
                 }
             }
             return deviceInstanceID;
@@ -359,18 +359,18 @@ namespace PrilaTec
         }
 
         /// <summary>
-        /// Fills ListOfDP with Ports-class devices that have a friendly name; when comPort is
+        /// Fills deviceInfoList with Ports-class devices that have a friendly name; when comPort is
         /// non-empty only the device whose PortName value equals it is kept. Returns true when at
         /// least one device was added.
         /// </summary>
         public static bool
-        GetComPortDevice(string comPort, ref List<DeviceProperties> ListOfDP)
+        GetComPortDevice(string comPort, ref List<DeviceProperties> deviceInfoList)
         {
             IntPtr buffer = Marshal.AllocHGlobal(BUFFER_SIZE);   //allocating buffer memory used to hold data retrieved by SetupAPI
             IntPtr hDevInfoSet = IntPtr.Zero;       //Device information set handle
             DeviceProperties deviceProp;
 
-            ListOfDP.Clear();
+            deviceInfoList.Clear();
             deviceProp = default(DeviceProperties);
 
             try
@@ -395,20 +395,19 @@ namespace PrilaTec
                         {
                             uint requiredSize = 0;
                             UInt32 PropertyRegDataType = 0;
-                            IntPtr deviceInfoData = new IntPtr();
 
-                            Win32Wrapper.SP_DEVINFO_DATA deviceInfoData1 = new Win32Wrapper.SP_DEVINFO_DATA();
-                            deviceInfoData1.cbSize = (uint)Marshal.SizeOf(deviceInfoData1);
+                            Win32Wrapper.SP_DEVINFO_DATA deviceInfoData = new Win32Wrapper.SP_DEVINFO_DATA();
+                            deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
                             bMoreItems = Win32Wrapper.SetupDiEnumDeviceInfo(
                                 hDevInfoSet,
                                 (uint)nIndex,
-                                ref deviceInfoData1);
+                                ref deviceInfoData);
 
                             if (bMoreItems)
                             {
                                 Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                     hDevInfoSet,
-                                    ref deviceInfoData1,
+                                    ref deviceInfoData,
                                     Win32Wrapper.SPDRP_FRIENDLYNAME,
                                     ref PropertyRegDataType,
                                     IntPtr.Zero,
@@ -423,10 +422,10 @@ namespace PrilaTec
                                 {
                                     deviceProp.COMPort = string.Empty;
                                     uint regType = 0;
-                                    StringBuilder friendlyName = new StringBuilder(BUFFER_SIZE);
+                                    StringBuilder portName = new StringBuilder(BUFFER_SIZE);
                                     IntPtr hDeviceRegistryKey = Win32Wrapper.SetupDiOpenDevRegKey(
                                         hDevInfoSet,
-                                        ref deviceInfoData1,
+                                        ref deviceInfoData,
                                         Win32Wrapper.DICS_FLAG_GLOBAL,
                                         0,
                                         Win32Wrapper.DIREG_DEV,
@@ -435,22 +434,21 @@ namespace PrilaTec
                                     // the index is advanced before continue as below.
                                     if (hDeviceRegistryKey.ToInt64() == INVALID_HANDLE_VALUE)
                                     {
-                                        long error = Marshal.GetLastWin32Error();
                                         nIndex++;
                                         continue;
                                     }
                                     // RegQueryValueEx takes the size in bytes while Capacity
                                     // counts characters; with 1024 the byte count stated is no
                                     // larger than the StringBuilder holds for wide characters.
-                                    uint friendlyNameSize = (uint)friendlyName.Capacity;
+                                    uint portNameSize = (uint)portName.Capacity;
                                     if (Win32Wrapper.RegQueryValueEx(hDeviceRegistryKey,
                                                                      "PortName",
                                                                      0,
                                                                      out regType,
-                                                                     friendlyName,
-                                                                     ref friendlyNameSize) == 0)
+                                                                     portName,
+                                                                     ref portNameSize) == 0)
                                     {
-                                        deviceProp.COMPort = friendlyName.ToString();
+                                        deviceProp.COMPort = portName.ToString();
                                     }
                                     Win32Wrapper.RegCloseKey(hDeviceRegistryKey);
 
@@ -465,7 +463,7 @@ namespace PrilaTec
                                     deviceProp.FriendlyName = string.Empty;
                                     if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                         hDevInfoSet,
-                                        ref deviceInfoData1,
+                                        ref deviceInfoData,
                                         Win32Wrapper.SPDRP_FRIENDLYNAME,
                                         ref PropertyRegDataType,
                                         buffer,
@@ -480,7 +478,7 @@ namespace PrilaTec
                                         deviceProp.DeviceLocation = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                            hDevInfoSet,
-                                           ref deviceInfoData1,
+                                           ref deviceInfoData,
                                            Win32Wrapper.SPDRP_LOCATION_INFORMATION,
                                            ref PropertyRegDataType,
                                            buffer,
@@ -490,7 +488,7 @@ namespace PrilaTec
                                             deviceProp.DeviceLocation = Marshal.PtrToStringAuto(buffer);
                                         }
 
-                                        ListOfDP.Add(deviceProp);
+                                        deviceInfoList.Add(deviceProp);
                                     }
                                 }
                             }
@@ -499,12 +497,8 @@ namespace PrilaTec
                     }
                 }
 
-                return ListOfDP.Count > 0;
+                return deviceInfoList.Count > 0;
 
-            }
-            catch (Exception ex)
-            {
-                throw ex;
             }
             finally
             {
@@ -517,26 +511,24 @@ namespace PrilaTec
 
         
         /// <summary>
-        /// Fills ListOfDP with present USB-enumerated devices of every class; a non-empty
+        /// Fills deviceInfoList with present USB-enumerated devices of every class; a non-empty
         /// deviceLocation keeps only devices whose location information equals it exactly. COMPort
         /// is always left empty.
         /// </summary>
-        public static bool GetUSBDevice(string deviceLocation, ref List<DeviceProperties> ListOfDP)
+        public static bool GetUSBDevice(string deviceLocation, ref List<DeviceProperties> deviceInfoList)
         {
             IntPtr buffer = Marshal.AllocHGlobal(BUFFER_SIZE);   //allocating buffer memory used to hold data retrieved by SetupAPI
             IntPtr hDevInfoSet = IntPtr.Zero;       //Device information set handle
             DeviceProperties deviceProp;
 
-            ListOfDP.Clear();
+            deviceInfoList.Clear();
             deviceProp = default(DeviceProperties);
 
             try
             {
-
-                string enumerator = "USB";
                 hDevInfoSet = Win32Wrapper.SetupDiGetClassDevs(
                     IntPtr.Zero,   // Class GUID.
-                    enumerator,    // Enumerator (Pnp ID)
+                    "USB",         // Enumerator (Pnp ID)
                     IntPtr.Zero,    // Top-level window handle
                     Win32Wrapper.DIGCF_ALLCLASSES | Win32Wrapper.DIGCF_PRESENT);  // Flags
 
@@ -551,19 +543,18 @@ namespace PrilaTec
                         {
                             uint requiredSize = 0;
                             UInt32 PropertyRegDataType = 0;
-                            IntPtr deviceInfoData = new IntPtr();
 
-                            Win32Wrapper.SP_DEVINFO_DATA deviceInfoData1 = new Win32Wrapper.SP_DEVINFO_DATA();
-                            deviceInfoData1.cbSize = (uint)Marshal.SizeOf(deviceInfoData1);
+                            Win32Wrapper.SP_DEVINFO_DATA deviceInfoData = new Win32Wrapper.SP_DEVINFO_DATA();
+                            deviceInfoData.cbSize = (uint)Marshal.SizeOf(deviceInfoData);
                             bMoreItems = Win32Wrapper.SetupDiEnumDeviceInfo(
                                 hDevInfoSet,
                                 (uint)nIndex,
-                                ref deviceInfoData1);
+                                ref deviceInfoData);
                             if (bMoreItems)
                             {
                                 Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                     hDevInfoSet,
-                                    ref deviceInfoData1,
+                                    ref deviceInfoData,
                                     Win32Wrapper.SPDRP_HARDWAREID,
                                     ref PropertyRegDataType,
                                     IntPtr.Zero,
@@ -574,7 +565,7 @@ namespace PrilaTec
                                 {
                                     if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                            hDevInfoSet,
-                                           ref deviceInfoData1,
+                                           ref deviceInfoData,
                                            Win32Wrapper.SPDRP_HARDWAREID,
                                            ref PropertyRegDataType,
                                            buffer,
@@ -591,7 +582,7 @@ namespace PrilaTec
                                         deviceProp.DeviceLocation = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                            hDevInfoSet,
-                                           ref deviceInfoData1,
+                                           ref deviceInfoData,
                                            Win32Wrapper.SPDRP_LOCATION_INFORMATION,
                                            ref PropertyRegDataType,
                                            buffer,
@@ -616,7 +607,7 @@ namespace PrilaTec
                                         // Device instance IDs fit within 200 characters, so 256 is
                                         // enough; a non-zero return skips the device, and it is
                                         // not listed at all.
-                                        int ret = Win32Wrapper.CM_Get_Device_ID(deviceInfoData1.DevInst, ptrInstanceBuf, 256, 0);
+                                        int ret = Win32Wrapper.CM_Get_Device_ID(deviceInfoData.DevInst, ptrInstanceBuf, 256, 0);
                                         string instanceId = Marshal.PtrToStringAuto(ptrInstanceBuf);
                                         Marshal.FreeHGlobal(ptrInstanceBuf);
                                         // The instance buffer is freed before this check so it is
@@ -631,7 +622,7 @@ namespace PrilaTec
                                         deviceProp.FriendlyName = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                             hDevInfoSet,
-                                            ref deviceInfoData1,
+                                            ref deviceInfoData,
                                             Win32Wrapper.SPDRP_FRIENDLYNAME,
                                             ref PropertyRegDataType,
                                             buffer,
@@ -644,7 +635,7 @@ namespace PrilaTec
                                         deviceProp.DeviceType = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                             hDevInfoSet,
-                                            ref deviceInfoData1,
+                                            ref deviceInfoData,
                                             Win32Wrapper.SPDRP_DEVTYPE,
                                             ref PropertyRegDataType,
                                             buffer,
@@ -657,7 +648,7 @@ namespace PrilaTec
                                         deviceProp.DeviceClass = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                              hDevInfoSet,
-                                             ref deviceInfoData1,
+                                             ref deviceInfoData,
                                              Win32Wrapper.SPDRP_CLASS,
                                              ref PropertyRegDataType,
                                              buffer,
@@ -670,7 +661,7 @@ namespace PrilaTec
                                         deviceProp.DeviceDescription = string.Empty;
                                         if (Win32Wrapper.SetupDiGetDeviceRegistryProperty(
                                             hDevInfoSet,
-                                            ref deviceInfoData1,
+                                            ref deviceInfoData,
                                             Win32Wrapper.SPDRP_DEVICEDESC,
                                             ref PropertyRegDataType,
                                             buffer,
@@ -682,7 +673,7 @@ namespace PrilaTec
 
                                         deviceProp.COMPort = string.Empty;
 
-                                        ListOfDP.Add(deviceProp);
+                                        deviceInfoList.Add(deviceProp);
                                     }
                                 }
                             }
@@ -693,11 +684,7 @@ namespace PrilaTec
 
                 // Returns false both when nothing matched and when the device set could not be
                 // opened.
-                return ListOfDP.Count > 0;
-            }
-            catch (Exception ex)
-            {
-                throw ex;
+                return deviceInfoList.Count > 0;
             }
             finally
             {
